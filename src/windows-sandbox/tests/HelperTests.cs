@@ -3,19 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using System.Threading;
 using Xunit;
 
 namespace CalriLix.WindowsSandbox.Tests
 {
     public sealed class HelperTests : IDisposable
     {
-        private static readonly string BuildDirectory = Path.GetFullPath(
-            Path.Combine(AppContext.BaseDirectory, ".."));
-        private static readonly string HelperPath = Path.GetFullPath(Path.Combine(
-            BuildDirectory,
-            "../../../src/calrilix-windows-sandbox-helper/bin",
-            Path.GetFileName(BuildDirectory),
-            "net48/calrilix-windows-sandbox-helper.exe"));
+        private static readonly string StartScript = Path.GetFullPath(
+            Path.Combine(AppContext.BaseDirectory, "../../../../../../stubs/windows/run"));
 
         private readonly string directory = Directory.CreateTempSubdirectory("calrilix-sandbox-").FullName;
 
@@ -43,12 +39,12 @@ namespace CalriLix.WindowsSandbox.Tests
 
         private static (int ExitCode, string Output, string Error) RunHelper(params string[] arguments)
         {
-            var start = new ProcessStartInfo("mono")
+            var start = new ProcessStartInfo(StartScript)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            start.ArgumentList.Add(HelperPath);
+            start.Environment["CALRILIX_SANDBOX_DIAGNOSTICS"] = "1";
             foreach (string argument in arguments)
             {
                 start.ArgumentList.Add(argument);
@@ -69,6 +65,15 @@ namespace CalriLix.WindowsSandbox.Tests
             return RunHelper("--request", requestPath);
         }
 
+        private void AssertRequestFails(string key, object value, string message)
+        {
+            Dictionary<string, object> request = ValidRequest();
+            request[key] = value;
+            var result = RunRequest(request);
+            Assert.Equal(125, result.ExitCode);
+            Assert.Contains("[CalriLix Sandbox] Exception: " + message, result.Error);
+        }
+
         [Fact]
         public void ArgumentsOtherThanARequestFilePrintUsage()
         {
@@ -84,23 +89,61 @@ namespace CalriLix.WindowsSandbox.Tests
         public void InvalidRequestsFailValidation()
         {
             string root = Directory.CreateDirectory(Path.Combine(directory, "runtime")).FullName;
-            var cases = new List<(string Key, object Value, string Message)>
+            AssertRequestFails("cwd", "relative/path",
+                "request validation failed: Sandbox paths must be absolute");
+            AssertRequestFails("executable", Path.Combine(directory, "missing"),
+                "request validation failed: Sandbox path does not exist");
+            AssertRequestFails("profileName", "ai.calrilix.agent.run.0123456789ABCDEF0123456789ABCDEF",
+                "request validation failed: Invalid sandbox profile name");
+            AssertRequestFails("repairableReadRoots", new[] { root },
+                "request validation failed: Repairable Runtime roots must also be shared read roots");
+        }
+
+        [Fact]
+        public void LaunchRunsTheCommandAndReturnsItsExitCode()
+        {
+            string cwd = Directory.CreateDirectory(Path.Combine(directory, "work dir")).FullName;
+            Dictionary<string, object> request = ValidRequest();
+            request["arguments"] = new[]
             {
-                ("cwd", "relative/path", "Sandbox paths must be absolute"),
-                ("executable", Path.Combine(directory, "missing"), "Sandbox path does not exist"),
-                ("profileName", "ai.calrilix.agent.run.0123456789ABCDEF0123456789ABCDEF", "Invalid sandbox profile name"),
-                ("repairableReadRoots", new[] { root }, "Repairable Runtime roots must also be shared read roots")
+                "-c",
+                "for a in \"$@\"; do printf '<%s>\\n' \"$a\"; done; printf 'V=%s\\n' \"$V\"; pwd; exit 7",
+                "sh",
+                "two words",
+                "say \"hi\"",
+                "trailing\\\\",
+                ""
             };
-            foreach (var invalid in cases)
-            {
-                Dictionary<string, object> request = ValidRequest();
-                request[invalid.Key] = invalid.Value;
-                var result = RunRequest(request);
-                Assert.Equal(125, result.ExitCode);
-                Assert.Contains(
-                    "[CalriLix Sandbox] Exception: request validation failed: " + invalid.Message,
-                    result.Error);
-            }
+            request["cwd"] = cwd;
+            request["networkAccess"] = true;
+            request["environment"] = new[] { new { name = "V", value = "a value" } };
+            var result = RunRequest(request);
+            Assert.Equal(7, result.ExitCode);
+            Assert.Equal("<two words>\n<say \"hi\">\n<trailing\\\\>\n<>\nV=a value\n" + cwd + "\n", result.Output);
+            Assert.Contains("] request validated", result.Error);
+            Assert.Contains("] launch start", result.Error);
+        }
+
+        [Fact]
+        public void InvalidEnvironmentsFailTheLaunch()
+        {
+            AssertRequestFails("environment", new[] { new { name = "Path", value = "a" }, new { name = "PATH", value = "b" } },
+                "sandboxed process launch failed: Duplicate environment name: PATH");
+            AssertRequestFails("environment", new[] { new { name = "A=B", value = "c" } },
+                "sandboxed process launch failed: Invalid environment name");
+        }
+
+        [Fact]
+        public void ClosingTheJobKillsWhatTheCommandStarted()
+        {
+            Dictionary<string, object> request = ValidRequest();
+            request["arguments"] = new[] { "-c", "sleep 60 >/dev/null 2>&1 & echo $!" };
+            var result = RunRequest(request);
+            Assert.Equal(0, result.ExitCode);
+            string status = "/proc/" + result.Output.Trim() + "/stat";
+            Assert.True(SpinWait.SpinUntil(
+                () => !File.Exists(status) || File.ReadAllText(status).Split(' ')[2] == "Z",
+                2000));
         }
     }
 }
