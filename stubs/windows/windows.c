@@ -80,8 +80,19 @@ static struct handle *newHandle(enum kind kind)
     return handle;
 }
 
-static char *utf8(const uint16_t *text, size_t length)
+static size_t length16(const uint16_t *text)
 {
+    size_t length = 0;
+    while (text[length])
+    {
+        length++;
+    }
+    return length;
+}
+
+static char *utf8(const uint16_t *text)
+{
+    size_t length = length16(text);
     char *result = malloc(length * 3 + 1), *out = result;
     for (size_t index = 0; index < length; index++)
     {
@@ -115,16 +126,6 @@ static char *utf8(const uint16_t *text, size_t length)
     }
     *out = 0;
     return result;
-}
-
-static size_t length16(const uint16_t *text)
-{
-    size_t length = 0;
-    while (text[length])
-    {
-        length++;
-    }
-    return length;
 }
 
 /* Splits a command line as the Windows C runtime does: the program name up to a space or
@@ -300,14 +301,14 @@ void DeleteProcThreadAttributeList(void *attributeList)
 
 int CreateProcessW(const uint16_t *applicationName, uint16_t *commandLine, void *processAttributes, void *threadAttributes, int inheritHandles, uint32_t creationFlags, const uint16_t *environment, const uint16_t *currentDirectory, STARTUPINFOEX *startupInfo, PROCESS_INFORMATION *processInformation)
 {
-    char *application = utf8(applicationName, length16(applicationName));
+    char *application = utf8(applicationName);
     if (access(application, X_OK) != 0)
     {
         int error = errno == ENOENT || errno == ENOTDIR ? ERROR_FILE_NOT_FOUND : ERROR_ACCESS_DENIED;
         free(application);
         return fail(error);
     }
-    char *line = utf8(commandLine, length16(commandLine));
+    char *line = utf8(commandLine);
     char **argv = splitCommandLine(line);
     size_t count = 0;
     for (const uint16_t *entry = environment; *entry; entry += length16(entry) + 1)
@@ -318,9 +319,9 @@ int CreateProcessW(const uint16_t *applicationName, uint16_t *commandLine, void 
     count = 0;
     for (const uint16_t *entry = environment; *entry; entry += length16(entry) + 1)
     {
-        envp[count++] = utf8(entry, length16(entry));
+        envp[count++] = utf8(entry);
     }
-    char *directory = currentDirectory ? utf8(currentDirectory, length16(currentDirectory)) : NULL;
+    char *directory = currentDirectory ? utf8(currentDirectory) : NULL;
     int fds[3] = { 0, 1, 2 };
     if (startupInfo->dwFlags & STARTF_USESTDHANDLES)
     {
