@@ -245,7 +245,7 @@ namespace CalriLix.WindowsSandbox
                     DirectorySecurity security = Directory.GetAccessControl(
                         path,
                         AccessControlSections.Access);
-                    security.RemoveAccessRuleSpecific(rule);
+                    security.RemoveAccessRule(rule);
                     Directory.SetAccessControl(path, security);
                 }
                 else if (!directory && File.Exists(path))
@@ -253,7 +253,7 @@ namespace CalriLix.WindowsSandbox
                     FileSecurity security = File.GetAccessControl(
                         path,
                         AccessControlSections.Access);
-                    security.RemoveAccessRuleSpecific(rule);
+                    security.RemoveAccessRule(rule);
                     File.SetAccessControl(path, security);
                 }
             }
