@@ -128,7 +128,6 @@ namespace CalriLix.WindowsSandbox
                     true,
                     false,
                     typeof(SecurityIdentifier))
-                .Cast<AuthorizationRule>()
                 .OfType<FileSystemAccessRule>()
                 .Where(rule =>
                     !rule.IsInherited &&
@@ -166,7 +165,6 @@ namespace CalriLix.WindowsSandbox
                     true,
                     false,
                     typeof(SecurityIdentifier))
-                .Cast<AuthorizationRule>()
                 .OfType<FileSystemAccessRule>()
                 .Where(rule =>
                     !rule.IsInherited &&
